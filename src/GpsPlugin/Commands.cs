@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Input;
-using GnssTool;
 using GnssTool.NMEA;
 using NLog;
 using WELNEVEL.Framework.Rawe.Core;

@@ -13,9 +13,8 @@ using NLog;
 using WELNEVEL.SystemEx;
 using WELNEVEL.SystemEx.WPF;
 
-using TH = WELNEVEL.NAVIS.Plugins.GpsPlugin.Properties.Resources;
+using TH = WELNEVEL.NAVIS.Plugins.GpsPlugin.TH;
 using GnssTool.NMEA;
-using WELNEVEL.Framework.Rawe.Core.Logs;
 
 using WELNEVEL.SystemEx.Localization;
 using System.Windows.Markup;
@@ -233,7 +232,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
             this.Dispatcher.Invoke(new Action(() =>
             {
-                ok = System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, Localization.ATranslator<TH>.Localise("M_DISCONNECT"), Localization.ATranslator<TH>.Localise("M_WARNING"), MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+                ok = System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("M_DISCONNECT"), WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("M_WARNING"), MessageBoxButton.YesNo) == MessageBoxResult.Yes;
             }));
 
             if (!ok)
@@ -341,7 +340,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
         private void CancelDetection()
         {
-            if (System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, Localization.ATranslator<TH>.Localise("Q_CANCEL_DETECTION") + "?", Localization.ATranslator<TH>.Localise("M_WARNING"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+            if (System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("Q_CANCEL_DETECTION") + "?", WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("M_WARNING"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 _worker.CancelAsync();
         }
 

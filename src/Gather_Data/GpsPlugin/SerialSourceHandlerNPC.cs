@@ -1,5 +1,4 @@
 using System;
-using GnssTool.GnssVisualizer.Core;
 using GnssTool.NMEA.Sources;
 using GnssTool.NMEA;
 using System.ComponentModel;

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using WELNEVEL.SystemEx;
-using WELNEVEL.SystemEx.Extension.NLog;
 using StreamEx = WELNEVEL.SystemEx.Extension.StreamExtensions;
 using StringEx = WELNEVEL.SystemEx.Extension.StringExtensions;
 using Ionic.Zip;
@@ -43,8 +42,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         private ThreadWorker _worker;
         private volatile object _locker = new object();
         private BlockingCollection<BlackBoxRecord> _queue = new BlockingCollection<BlackBoxRecord>(new ConcurrentQueue<BlackBoxRecord>());
-        private string _temporaryStorage = DEFAULT_TEMPORARY_STORAGE;
-        private string _permanentStorage = DEFAULT_PERMANENT_STORAGE;
+        private string _temporaryStorage;
+        private string _permanentStorage;
         private string _fileName = FILENAME;
         private int _timeLoop = MINIMUM_TIME_LOOP; // seconds
         private OutputType _target = OutputType.Zip;

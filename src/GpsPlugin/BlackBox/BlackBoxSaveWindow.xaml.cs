@@ -10,7 +10,6 @@ using WELNEVEL.NAVIS.Commons;
 using WELNEVEL.SystemEx;
 using System.IO;
 using System.Windows;
-using NLogEx = WELNEVEL.SystemEx.Extension.NLog;
 using WELNEVEL.SystemEx.Localization;
 
 namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
@@ -46,14 +45,14 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         {
             List<string> files = new List<string>();
             NLog.Config.LoggingConfiguration logConfig = LogManager.Configuration;
-            foreach (var nt in logConfig.GetConfiguredNamedTargets())
+            foreach (var nt in logConfig.ConfiguredNamedTargets)
             {
                 if (nt is NLog.Targets.FileTarget)
                 {
                     var fileTarget = nt as NLog.Targets.FileTarget;
-                    fileTarget.Flush();
+                    fileTarget.Flush(ex => { });
 
-                    var fullPath = Path.GetFullPath(fileTarget.FileName);
+                    var fullPath = Path.GetFullPath(fileTarget.FileName.Render(LogEventInfo.CreateNullEvent()));
 
                     // Get FileName
                     files.AddRange(Directory.EnumerateFiles(Path.GetDirectoryName(fullPath), "*", SearchOption.TopDirectoryOnly).

@@ -226,8 +226,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin.NmeaSourceManger
 			try
 			{
 				_container.Caster = caster;
-				_container.NmeaFileSource = new FileSourceHandlerNPC() { Count = 5, Period = 1000 };
-				_container.BBSource = new BlackBoxSourceHandlerNPC(caster);
+				_container.NmeaFileSource = new FileSourceHandlerNPC() { Count = 5, Period = 1000, Properties = _properties };
+				_container.BBSource = new BlackBoxSourceHandlerNPC(caster) { Properties = _properties };
 			}
 			catch (Exception ex)
 			{

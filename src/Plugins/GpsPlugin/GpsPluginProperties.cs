@@ -8,7 +8,7 @@ using WELNEVEL.Framework.Rawe.Core;
 using WELNEVEL.SystemEx.Localization;
 using WELNEVEL.SystemEx;
 using System.Windows;
-using WELNEVEL.NavisCommons;
+using WELNEVEL.NAVIS.Commons;
 
 namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 {
@@ -104,11 +104,11 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         }
 
 
-        [LocalizedDisplayName(@"property_calibration", typeof(loc))]
-        [LocalizedDescription(@"property_calibration_description", typeof(loc))]
+        [LocalizedDisplayName(@"property_calibration", typeof(TH))]
+        [LocalizedDescription(@"property_calibration_description", typeof(TH))]
         public GpsCalibration Calibration { get; set; }
 
-        [LocalizedDisplayName(@"position_smoothing", typeof(loc))]
+        [LocalizedDisplayName(@"position_smoothing", typeof(TH))]
         public int PositionSmoothing { get; set; }
 
         public bool IsChecksumEnabled
@@ -157,8 +157,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             Z = 3.7;
         }
 
-        [LocalizedDisplayName(@"property_calibration_x", typeof(loc))]
-        [LocalizedDescription(@"property_calibration_x_description", typeof(loc))]
+        [LocalizedDisplayName(@"property_calibration_x", typeof(TH))]
+        [LocalizedDescription(@"property_calibration_x_description", typeof(TH))]
         public double X
         {
             get { return _x; }
@@ -169,8 +169,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             }
         }
 
-        [LocalizedDescription(@"property_calibration_y_description", typeof(loc))]
-        [LocalizedDisplayName(@"property_calibration_y", typeof(loc))]
+        [LocalizedDescription(@"property_calibration_y_description", typeof(TH))]
+        [LocalizedDisplayName(@"property_calibration_y", typeof(TH))]
         public double Y
         {
             get { return _y; }
@@ -181,8 +181,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             }
         }
 
-        [LocalizedDisplayName(@"property_calibration_z", typeof(loc))]
-        [LocalizedDescription(@"property_calibration_z_description", typeof(loc))]
+        [LocalizedDisplayName(@"property_calibration_z", typeof(TH))]
+        [LocalizedDescription(@"property_calibration_z_description", typeof(TH))]
         public double Z
         {
             get { return _z; }
