@@ -106,7 +106,7 @@ namespace GpsPluginExample
             var options = new Button { Content = "Options...", Margin = new Thickness(4) };
             options.Click += (s, e) =>
             {
-                _options = new OptionsWindow(APluginProperties<GpsPluginProperties>.Instance.GetControl()) { Owner = this };
+                _options = new OptionsWindow(APluginProperties<GpsPluginProperties>.Instance) { Owner = this };
                 _options.ShowDialog();
             };
             var bar = new WrapPanel();
@@ -133,24 +133,28 @@ namespace GpsPluginExample
         }
     }
 
-    /// <summary>The options window: the GPS plug-in's properties page and OK, which accepts them.</summary>
+    /// <summary>The options window: the GPS plug-in's properties page, its settings in a property grid, and OK, which accepts them.</summary>
     internal class OptionsWindow : Window, IOptionsWindow
     {
         private readonly Button _ok = new Button { Content = "OK", IsDefault = true, Width = 80, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right };
 
-        public OptionsWindow(UserControl page)
+        public OptionsWindow(GpsPluginProperties properties)
         {
+            var page = properties.GetControl();
+            var settings = new System.Windows.Forms.Integration.WindowsFormsHost { Width = 300, Child = new System.Windows.Forms.PropertyGrid { SelectedObject = properties } };
             Title = "Options";
             Width = 800;
             Height = 500;
             var panel = new DockPanel();
             DockPanel.SetDock(_ok, Dock.Bottom);
+            DockPanel.SetDock(settings, Dock.Right);
             panel.Children.Add(_ok);
+            panel.Children.Add(settings);
             panel.Children.Add(page);
             Content = panel;
             _ok.Click += (s, e) =>
             {
-                APluginProperties<GpsPluginProperties>.Instance.RaiseUpdated();
+                properties.RaiseUpdated();
                 Close();
             };
             Closed += (s, e) => panel.Children.Remove(page); // the page is one control: free it for the next options window
