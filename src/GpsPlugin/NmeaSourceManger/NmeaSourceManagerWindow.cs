@@ -293,6 +293,11 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin.NmeaSourceManger
 
 		private void PauseButton_Click(object sender, RoutedEventArgs e)
 		{
+			if (replayCheckBox.IsChecked.HasValue && replayCheckBox.IsChecked.Value)
+			{
+				_container.BBSource.Pause();
+			}
+
 			_container.Caster.Sources.AsParallel().ForAll(source =>
 				{
 					source.Pause();
