@@ -3,6 +3,7 @@
 // replays sample.nmea, shows the plug-in's controls and the events it publishes, and starts and stops it as NAVIS does.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Configuration;
@@ -104,6 +105,8 @@ namespace GpsPluginExample
             Width = 1000;
             Height = 700;
             var options = new Button { Content = "Options...", Margin = new Thickness(4) };
+            // The grid shows the nested calibration (X, Y, Z) expanded, so that it can be edited.
+            TypeDescriptor.AddAttributes(typeof(GpsCalibration), new TypeConverterAttribute(typeof(ExpandableObjectConverter)));
             options.Click += (s, e) =>
             {
                 _options = new OptionsWindow(APluginProperties<GpsPluginProperties>.Instance) { Owner = this };

@@ -484,7 +484,6 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
                 logger.Info("+ BlackBox");
                 BlackBox = new BlackBoxRecorder();
-                BlackBox.Restart();
 
                 logger.Info("+ caster");
                 _caster = new NmeaCasterNPC();

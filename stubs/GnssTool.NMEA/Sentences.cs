@@ -43,7 +43,6 @@ namespace GnssTool.NMEA.Sentences
     // $ttFFF,field,field,...*hh
     public class ParametricSentence : Sentence, IApprovedSentenceFields
     {
-        private readonly string _talker;
         private readonly string _formatter;
         private readonly string[] _fields;
 
@@ -54,13 +53,7 @@ namespace GnssTool.NMEA.Sentences
             _fields = Split(line, out address);
             // Proprietary sentences ($Pmmm...) have the talker "P"; others a 2-letter talker.
             int talkerLength = address[0] == 'P' ? 1 : 2;
-            _talker = address.Substring(0, talkerLength);
             _formatter = address.Substring(talkerLength);
-        }
-
-        public string Talker
-        {
-            get { return _talker; }
         }
 
         public string Formatter
@@ -78,8 +71,6 @@ namespace GnssTool.NMEA.Sentences
     public class EncapsulationGroup : Sentence, IApprovedSentenceFields
     {
         private readonly string _formatter;
-        private readonly string[] _fragments;
-        private readonly string _payload;
 
         public EncapsulationGroup(IEnumerable<string> fragments)
             : this((fragments ?? new string[0]).ToArray())
@@ -91,9 +82,8 @@ namespace GnssTool.NMEA.Sentences
         {
             if (fragments.Length == 0)
                 throw new ArgumentException("No fragment.", "fragments");
-            _fragments = fragments;
             string address = null;
-            _payload = string.Concat(_fragments.Select(f =>
+            foreach (string f in fragments)
             {
                 string a;
                 string[] fields = Split(f, out a);
@@ -101,24 +91,13 @@ namespace GnssTool.NMEA.Sentences
                     address = a;
                 if (fields.Length < 5)
                     throw new FormatException("Bad encapsulation fragment: " + f);
-                return fields[4];
-            }).ToArray());
+            }
             _formatter = address.Substring(2);
         }
 
         public string Formatter
         {
             get { return _formatter; }
-        }
-
-        public string[] Fragments
-        {
-            get { return _fragments; }
-        }
-
-        public string Payload
-        {
-            get { return _payload; }
         }
     }
 }

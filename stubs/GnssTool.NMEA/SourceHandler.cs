@@ -136,7 +136,7 @@ namespace GnssTool.NMEA
 
         protected void OnReceived(byte[] data)
         {
-            if (data == null || !IsEnabled || Status == SourceHandlerStatus.Paused)
+            if (data == null || !IsEnabled || Status != SourceHandlerStatus.Running)
                 return;
             var handler = Received;
             if (handler != null)
