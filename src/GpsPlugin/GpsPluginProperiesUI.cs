@@ -328,6 +328,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             };
             _worker.RunWorkerCompleted += (o, ea) =>
             {
+                if (ea.Error != null)
+                    logger.ErrorException(ea.Error.Message, ea.Error);
                 this.IsBusy = false;
                 GpsPlugin.MainWindow.OptionsWindow.IsOkCancelEnabled = true;
             };

@@ -146,19 +146,22 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             /// </summary>
             public PositionItem Last
             {
-                get { return _queue.LastOrDefault(); }
+                get { lock (_locker) { return _queue.LastOrDefault(); } }
             }
 
             public double Altitude
             {
                 get
                 {
-                    if (!HasFix || _queue.Count == 0)
+                    lock (_locker)
                     {
-                        return double.NaN;
+                        if (!HasFix || _queue.Count == 0)
+                        {
+                            return double.NaN;
+                        }
+                        else
+                            return _queue.Last().Altitude;
                     }
-                    else
-                        return _queue.Last().Altitude;
 
                 }
             }
@@ -200,12 +203,15 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             {
                 get
                 {
-                    if (!HasFix || _lastAveragePosition == null || _currentAveragePosition == null)
+                    lock (_locker)
                     {
-                        return double.NaN;
+                        if (!HasFix || _lastAveragePosition == null || _currentAveragePosition == null)
+                        {
+                            return double.NaN;
+                        }
+                        else
+                            return _lastAveragePosition.Position.Bearing(GetAveragePosition(_queue).Position);
                     }
-                    else
-                        return _lastAveragePosition.Position.Bearing(GetAveragePosition(_queue).Position);
                 }
             }
             #endregion
@@ -598,6 +604,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                     break;
                 case NAVIS_STOP_MSG:
                     Stop();
+                    _isNavisStarted = false;
                     break;
                 default:
                     throw new ApplicationException("Unhadled message:" + e.Name);
@@ -764,7 +771,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             
             var offset = Math.Sqrt(calOffestX * calOffestX + calOffestY * calOffestY);
             var oldAngle = Math.Atan2(calOffestX, calOffestY) * 180 / Math.PI;
-            var newAngle = oldAngle;
+            var newAngle = oldAngle + course;
             return coordinate.TranslateByDegree(offset, newAngle);
             
         }
@@ -838,6 +845,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                         case "GGA":
                             {
                                 GGAFormatter g = new GGAFormatter(e as ParametricSentence);
+                                FixQuality = g.Quality;
                                 _positionStack.Add(g);
                                 PluginEvent posEventMsg = new PluginEvent(PUBLISHED_MESSAGES[(int)PublishedMessages.Status]);
                                 posEventMsg.Data.Add("satelitesCnt", (int)g.SatelitesCount);
@@ -861,7 +869,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                                 {
                                     quality = GpsQuality.Fatal;
                                 }
-                                else if (gsa.Mode == GSAFormatter.TOperatingMode.Automatic && gsa.FixMode == GSAFormatter.TFixMode.Fix3D ||
+                                else if (gsa.Mode == GSAFormatter.TOperatingMode.Automatic && gsa.FixMode != GSAFormatter.TFixMode.Fix3D ||
                                           gsa.PDOP > PDOP_ERROR_LIMIT ||
                                           gsa.HDOP > PDOP_ERROR_LIMIT)
                                 {

@@ -41,6 +41,22 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin.Tests
             return text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => BlackBoxRecord.Parse(l).Source).ToArray();
         }
 
+        private static string ZipText(string file)
+        {
+            using (var zip = ZipFile.Read(file))
+            using (var reader = new StreamReader(zip.Entries.Single().OpenReader()))
+                return reader.ReadToEnd();
+        }
+
+        private static void WriteZip(string file, string text)
+        {
+            using (var zip = new ZipFile())
+            {
+                zip.AddEntry(Path.GetFileNameWithoutExtension(file), Encoding.ASCII.GetBytes(text));
+                zip.Save(file);
+            }
+        }
+
         [Fact]
         public void RecordsComeBackFromTheBackup()
         {
@@ -50,13 +66,40 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin.Tests
             BlackBoxRecord[] records = null;
             Assert.True(Poll.Until(() =>
             {
-                using (var zip = ZipFile.Read(_recorder.Backup()))
-                using (var reader = new StreamReader(zip.Entries.Single().OpenReader()))
-                    records = reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(BlackBoxRecord.Parse).ToArray();
+                records = ZipText(_recorder.Backup()).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(BlackBoxRecord.Parse).ToArray();
                 return records.Length == 2;
             }));
             Assert.Equal(new[] { "GNSS", "AIS" }, records.Select(r => r.Source));
             Assert.Equal(new[] { Poll.RMC, Poll.VDM }, records.Select(r => Encoding.ASCII.GetString(r.Data)));
+        }
+
+        [Fact]
+        public void ARestartWithoutRotationKeepsWhatTheFileHolds()
+        {
+            // as Backup leaves it when both backup locations fail
+            _recorder.TimeLoop = int.MaxValue;
+            _recorder.Stop();
+            WriteZip(_recorder.FullName, Line("Kept", Poll.RMC));
+            _recorder.Restart();
+            _recorder.Record("GNSS", Encoding.ASCII.GetBytes(Poll.GGA));
+
+            string[] sources = null;
+            Assert.True(Poll.Until(() => (sources = Sources(ZipText(_recorder.Backup()))).Contains("GNSS")));
+            Assert.Equal(new[] { "Kept", "GNSS" }, sources);
+        }
+
+        [Fact]
+        public void AFailedRotationGoesOnRecordingIntoTheSameFile()
+        {
+            _recorder.Stop();
+            WriteZip(_recorder.FullName0, Line("Previous", Poll.RMC));
+            WriteZip(_recorder.FullName, Line("Current", Poll.GGA));
+            File.WriteAllText(_recorder.FullName0 + ".delete.me", "leftover");
+            _recorder.Restart();
+            Assert.True(_recorder.IsRunning);
+
+            _recorder.Stop();
+            Assert.Equal(new[] { "Current" }, Sources(ZipText(_recorder.FullName)));
         }
 
         [Fact]

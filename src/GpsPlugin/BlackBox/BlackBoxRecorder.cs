@@ -145,11 +145,11 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                     {
                         backupFullPath = null;
 
-                        logger.ErrorException(primary.Message, primary);
+                        logger.ErrorException(secondary.Message, secondary);
 
                         TimeLoop = int.MaxValue;
 
-                        throw secondary;
+                        throw;
                     }
                 }
                 finally
@@ -167,8 +167,6 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             lock (_locker)
             {
                 Stop();
-
-                bool error = false;
 
                 // Delete zip log file
                 if (TimeLoop != int.MaxValue)
@@ -196,8 +194,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                     }
                     catch (Exception ex)
                     {
-                        logger.Debug(string.Format("Trouble to delete old BlackBox file", ex.Message));
-                        error = true;
+                        logger.Debug(string.Format("Trouble to delete old BlackBox file ==> {0}", ex.Message));
                     }
                     finally
                     {
@@ -213,14 +210,11 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                     }
                 }
 
-                if (!error)
-                {
-                    // Run thread
-                    _worker = new ThreadWorker();
-                    _worker.DoWork += new DoWorkEventHandler(_worker_DoWork);
-                    _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_worker_RunWorkerCompleted);
-                    _worker.RunWorkerAsync(FullName);
-                }
+                // Run thread; without a rotation it goes on recording into the same file
+                _worker = new ThreadWorker();
+                _worker.DoWork += new DoWorkEventHandler(_worker_DoWork);
+                _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_worker_RunWorkerCompleted);
+                _worker.RunWorkerAsync(FullName);
             }
         }
 
@@ -378,7 +372,9 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                 {
                     if (Writeback > 0)
                     {
-                        System.Threading.Thread.Sleep(ToMilliseconds(Writeback));
+                        // Wait in steps, so that a stop writes the taken record and does not abort the worker
+                        for (int waited = 0; waited < ToMilliseconds(Writeback) && !worker.CancellationPending; waited += 100)
+                            System.Threading.Thread.Sleep(100);
                     }
 
                     // Rewrite all other queued items
@@ -425,10 +421,23 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                     switch (Target)
                     {
                         case OutputType.Zip:
+                            // A file left without rotation still holds recorded data
+                            byte[] kept = File.Exists(name) ? File.ReadAllBytes(name) : new byte[0];
                             using (ZipOutputStream os = new ZipOutputStream(name))
                             {
                                 os.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
                                 os.PutNextEntry(file);
+
+                                if (kept.Length > 0)
+                                {
+                                    using (ZipFile zf = ZipFile.Read(new MemoryStream(kept)))
+                                    {
+                                        foreach (var ze in zf)
+                                        {
+                                            ze.Extract(os);
+                                        }
+                                    }
+                                }
 
                                 // Creates stream file
                                 WriteRecords(worker, os);

@@ -75,6 +75,18 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             }
         }
 
+        /// <summary>
+        /// Save the note into the archive, as the user has typed it
+        /// </summary>
+        private void SaveNote()
+        {
+            using (var zos = ZipFile.Read(_fileName))
+            {
+                zos.UpdateEntry("readme.txt", noteTextBox.Text);
+                zos.Save();
+            }
+        }
+
         private void cancelBtn_Click(object sender, RoutedEventArgs e)
         {
             Close();
@@ -150,6 +162,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             string username = APluginProperties<GeneralProperties>.Instance.RedmineBBReporter;
             string password = APluginProperties<GeneralProperties>.Instance.RedminePasswd;
 
+            SaveNote();
             Reporter.SendReport(uri, prefix, username, password, licenseCode, noteTextBox.Text, _fileName, false);
 
             Close();
@@ -174,6 +187,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
                     Directory.CreateDirectory(Path.GetDirectoryName(sad.FileName));
 
+                    SaveNote();
                     File.Copy(_fileName, sad.FileName);
 
                     Close();
