@@ -218,7 +218,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                             }
 
                             line = stream.ReadLine();
-                            _lastProgress = ((double)stream.Position / (double)stream.Length);
+                            _lastProgress = (double)stream.Position / stream.Length;
                             Progress = _lastProgress;
 
                             prev = current;

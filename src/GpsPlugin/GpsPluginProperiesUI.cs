@@ -192,7 +192,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                     portName = _allPorts[0];
                 else
                 {
-                    var ports = from c in _properties.Configs where c.Configuration is SerialSourceConfig select ((SerialPortConfig)(c.Configuration as SerialSourceConfig)).Port;
+                    var ports = from c in _properties.Configs where c.Configuration is SerialSourceConfig select (c.Configuration as SerialSourceConfig).Port;
                     foreach (var port in _allPorts)
                     {
                         if (!ports.Contains(port))
@@ -377,7 +377,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         {
 
             CheckBox checkBox = sender as CheckBox;
-            DevConfig devConfig = (DevConfig)(checkBox.DataContext as DevConfig);
+            DevConfig devConfig = checkBox.DataContext as DevConfig;
 
             devConfig.IsGNSS = checkBox.IsChecked.Value;
 
@@ -390,14 +390,14 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         private void isActiveCheckBox_Click(object sender, RoutedEventArgs e)
         {
             CheckBox checkBox = sender as CheckBox;
-            DevConfig devConfig = (DevConfig)(checkBox.DataContext as DevConfig);
+            DevConfig devConfig = checkBox.DataContext as DevConfig;
             devConfig.IsActive = checkBox.IsChecked.Value;
         }
 
         private void isAISCheckBox_Click(object sender, RoutedEventArgs e)
         {
             CheckBox checkBox = sender as CheckBox;
-            DevConfig devConfig = (DevConfig)(checkBox.DataContext as DevConfig);
+            DevConfig devConfig = checkBox.DataContext as DevConfig;
 
             devConfig.IsAIS = checkBox.IsChecked.Value;
             if (checkBox.IsChecked.Value)

@@ -27,7 +27,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData("C_GPS_RESTART", typeof(TH))
 			});
 
-			button.CommandParameter = (object)button;
+			button.CommandParameter = button;
 			return button;
 		}
 	}
