@@ -563,7 +563,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
         public string Title
         {
-            get { return TH.Localise("plugin_title"); } 
+            get { return TH.Localise(TH.TITLE); } 
         }
 
         public string Description
@@ -739,7 +739,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                 {
                     ret = null;
                     logger.ErrorException(ex.Message, ex);
-                    NotifyGPSError(TH.Localise("ErrorOpen") + " " + cfgInfo);
+                    NotifyGPSError(TH.Localise(TH.ErrorOpen) + " " + cfgInfo);
                 }
 
                 return ret;
@@ -1006,11 +1006,11 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                 this._notifWindow.Background = Brushes.Beige;
                 if (string.IsNullOrEmpty(n))
                 {
-                    this._notifWindow.Message = TH.Localise("GpsNotConnected");
+                    this._notifWindow.Message = TH.Localise(TH.GPS_NOT_CONNECTED);
                 }
                 else
                 {
-                    this._notifWindow.Message = TH.Localise("StartGpsOnPort") + n;
+                    this._notifWindow.Message = TH.Localise(TH.START_GPS_ON_PORT) + n;
                 }
                 this._notifWindow.BeginAlert();
             }));

@@ -232,7 +232,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
             this.Dispatcher.Invoke(new Action(() =>
             {
-                ok = System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("M_DISCONNECT"), WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("M_WARNING"), MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+                ok = System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, ATranslator<TH>.Localise(TH.M_DISCONNECT), ATranslator<TH>.Localise(TH.M_WARNING), MessageBoxButton.YesNo) == MessageBoxResult.Yes;
             }));
 
             if (!ok)
@@ -342,7 +342,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
         private void CancelDetection()
         {
-            if (System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("Q_CANCEL_DETECTION") + "?", WELNEVEL.SystemEx.Localization.ATranslator<TH>.Localise("M_WARNING"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+            if (System.Windows.MessageBox.Show(GpsPlugin.MainWindow.OptionsWindowsWindow, ATranslator<TH>.Localise(TH.Q_CANCEL_DETECTION) + "?", ATranslator<TH>.Localise(TH.M_WARNING), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 _worker.CancelAsync();
         }
 

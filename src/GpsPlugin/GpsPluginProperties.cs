@@ -104,11 +104,11 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         }
 
 
-        [LocalizedDisplayName(@"property_calibration", typeof(TH))]
-        [LocalizedDescription(@"property_calibration_description", typeof(TH))]
+        [LocalizedDisplayName(TH.P_CALIBRATION, typeof(TH))]
+        [LocalizedDescription(TH.PD_CALIBRATION, typeof(TH))]
         public GpsCalibration Calibration { get; set; }
 
-        [LocalizedDisplayName(@"position_smoothing", typeof(TH))]
+        [LocalizedDisplayName(TH.P_POSITIONSMOOTHING, typeof(TH))]
         public int PositionSmoothing { get; set; }
 
         public bool IsChecksumEnabled
@@ -157,8 +157,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             Z = 3.7;
         }
 
-        [LocalizedDisplayName(@"property_calibration_x", typeof(TH))]
-        [LocalizedDescription(@"property_calibration_x_description", typeof(TH))]
+        [LocalizedDisplayName(TH.P_CALIBRATION_X, typeof(TH))]
+        [LocalizedDescription(TH.PD_CALIBRATION_X, typeof(TH))]
         public double X
         {
             get { return _x; }
@@ -169,8 +169,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             }
         }
 
-        [LocalizedDescription(@"property_calibration_y_description", typeof(TH))]
-        [LocalizedDisplayName(@"property_calibration_y", typeof(TH))]
+        [LocalizedDescription(TH.PD_CALIBRATION_Y, typeof(TH))]
+        [LocalizedDisplayName(TH.P_CALIBRATION_Y, typeof(TH))]
         public double Y
         {
             get { return _y; }
@@ -181,8 +181,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             }
         }
 
-        [LocalizedDisplayName(@"property_calibration_z", typeof(TH))]
-        [LocalizedDescription(@"property_calibration_z_description", typeof(TH))]
+        [LocalizedDisplayName(TH.P_CALIBRATION_Z, typeof(TH))]
+        [LocalizedDescription(TH.PD_CALIBRATION_Z, typeof(TH))]
         public double Z
         {
             get { return _z; }

@@ -15,12 +15,12 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
 			menu.SetBinding(System.Windows.Controls.HeaderedItemsControl.HeaderProperty, new System.Windows.Data.Binding("Value")
 			{
-				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData("ribbon_button_save_blackbox", typeof(TH))
+				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData(TH.RB_SAVE_BLACKBOX, typeof(TH))
 			});
 
 			menu.SetBinding(System.Windows.Controls.Control.ToolTipProperty, new System.Windows.Data.Binding("Value")
 			{
-				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData("ribbon_button_save_blackbox_tt", typeof(TH))
+				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData(TH.RB_SAVE_BLACKBOX_TT, typeof(TH))
 			});
 			return menu;
 		}

@@ -11,7 +11,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
 			button.SetBinding(System.Windows.Controls.Control.ToolTipProperty, new System.Windows.Data.Binding("Value")
 			{
-				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData("ribbon_button_save_blackbox_tt", typeof(TH))
+				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData(TH.RB_SAVE_BLACKBOX_TT, typeof(TH))
 			});
 			return button;
 		}

@@ -24,7 +24,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
 
 			button.SetBinding(System.Windows.Controls.Control.ToolTipProperty, new System.Windows.Data.Binding("Value")
 			{
-				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData("C_GPS_RESTART", typeof(TH))
+				Source = new WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData(TH.C_GPS_RESTART, typeof(TH))
 			});
 
 			button.CommandParameter = button;

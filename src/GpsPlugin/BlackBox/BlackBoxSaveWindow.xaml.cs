@@ -99,7 +99,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                 ofd.InitialDirectory = Path.GetDirectoryName(_fileName);
                 ofd.Multiselect = false;
                 ofd.RestoreDirectory = true;
-                ofd.Filter = ATranslator<TH>.Localise("C_ZIP_FILTER");
+                ofd.Filter = ATranslator<TH>.Localise(TH.C_ZIP_FILTER);
 
                 System.Windows.Forms.DialogResult res = ofd.ShowDialog();
                 if (res == System.Windows.Forms.DialogResult.OK)
@@ -175,7 +175,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                 SaveFileDialog sad = new SaveFileDialog();
                 sad.FileName = Path.GetFileNameWithoutExtension(_fileName);
                 sad.DefaultExt = ".zip";
-                sad.Filter = ATranslator<TH>.Localise("C_ZIP_FILTER");
+                sad.Filter = ATranslator<TH>.Localise(TH.C_ZIP_FILTER);
                 sad.OverwritePrompt = true;
 
                 if (sad.ShowDialog() == true)

@@ -49,7 +49,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin.NmeaSourceManger
 		/// </summary>
 		public override string Title
 		{
-			get { return ATranslator<TH>.Localise("NMEA_SOURCE_MANAGER_WIN_TITLE"); }
+			get { return ATranslator<TH>.Localise(TH.NMEA_SOURCE_MANAGER_WIN_TITLE); }
 		}
 	}
 }
