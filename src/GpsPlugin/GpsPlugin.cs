@@ -617,7 +617,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
             string args = string.Empty;
             foreach (var d in APluginProperties<GpsPluginProperties>.Instance.Configs.ToArray())
             {
-                bool n = d.IsActive && (d.IsGNSS || d.IsAIS || d.IsAutoPilot);
+                bool isUsed = d.IsActive && (d.IsGNSS || d.IsAIS || d.IsAutoPilot);
                 string name;
                  if (d.Configuration is SerialSourceConfig)
                 {
@@ -627,7 +627,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                  {
                      name = string.Format("{0}", d.Name);
                  }
-                if (n)
+                if (isUsed)
                     args += " " + name;
             }
             return args;
@@ -641,8 +641,8 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                 Stop();
                 foreach (var d in APluginProperties<GpsPluginProperties>.Instance.Configs.ToArray())
                 {
-                    bool n = d.IsActive && (d.IsGNSS || d.IsAIS || d.IsAutoPilot);
-                    if (n)
+                    bool isUsed = d.IsActive && (d.IsGNSS || d.IsAIS || d.IsAutoPilot);
+                    if (isUsed)
                         CreateSource(GetDeviceType(d), d);
                 }                
             }
@@ -844,11 +844,11 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                             break;
                         case "GGA":
                             {
-                                GGAFormatter g = new GGAFormatter(e as ParametricSentence);
-                                FixQuality = g.Quality;
-                                _positionStack.Add(g);
+                                GGAFormatter gga = new GGAFormatter(e as ParametricSentence);
+                                FixQuality = gga.Quality;
+                                _positionStack.Add(gga);
                                 PluginEvent posEventMsg = new PluginEvent(PUBLISHED_MESSAGES[(int)PublishedMessages.Status]);
-                                posEventMsg.Data.Add("satelitesCnt", (int)g.SatelitesCount);
+                                posEventMsg.Data.Add("satelitesCnt", (int)gga.SatelitesCount);
                                 _eventManager.RaiseEvent(this, posEventMsg);
                             }
                             break;
@@ -1002,15 +1002,15 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         {
             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                var n = GetPortNames();
+                var portNames = GetPortNames();
                 this._notifWindow.Background = Brushes.Beige;
-                if (string.IsNullOrEmpty(n))
+                if (string.IsNullOrEmpty(portNames))
                 {
                     this._notifWindow.Message = TH.Localise(TH.GPS_NOT_CONNECTED);
                 }
                 else
                 {
-                    this._notifWindow.Message = TH.Localise(TH.START_GPS_ON_PORT) + n;
+                    this._notifWindow.Message = TH.Localise(TH.START_GPS_ON_PORT) + portNames;
                 }
                 this._notifWindow.BeginAlert();
             }));
