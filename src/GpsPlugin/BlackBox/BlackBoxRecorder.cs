@@ -19,7 +19,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
     /// All saved messages in the queue.
     /// </summary>
     /// <example>
-    /// var bbx = new BlackBoxRedorder();
+    /// var bbx = new BlackBoxRecorder();
     /// bbx.Record("Network 1231", Encoding.ASCII.GetBytes("$GPGLL,4213.51155,N,01826.52652,E,095804.714,A,A*44"));
     /// var savedFile = bbx.Backup();
     /// </example>
@@ -69,7 +69,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         public bool IsRunning { get { return _worker != null && _worker.IsBusy; } }
 
         /// <summary>
-        /// BlackBoxRedorder constructor
+        /// BlackBoxRecorder constructor
         /// </summary>
         public BlackBoxRecorder()
         {
@@ -80,7 +80,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
         }
 
         /// <summary>
-        /// Dispose the BlackBoxRedorder
+        /// Dispose the BlackBoxRecorder
         /// </summary>
         /// <param name="disposing"></param>
         protected override void Dispose(bool disposing)

@@ -59,7 +59,7 @@ namespace WELNEVEL.NAVIS.Plugins.GpsPlugin
                         Where(f => f.StartsWith(fullPath)));
                 }
             }
-            files = files.Select(s => s).GroupBy((s) => s).Select(s => s.Key).ToList();
+            files = files.GroupBy((s) => s).Select(s => s.Key).ToList();
 
             // Insert notes and logs into the archive
             using (var zos = ZipFile.Read(_fileName))
